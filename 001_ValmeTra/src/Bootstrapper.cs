@@ -58,17 +58,17 @@ namespace ValmeTra
         private static void ProcessAppsettings(string currentPath)
         {
             //Check update folder
-            if (Directory.Exists(currentPath + "\\update") == false)
+            if (Directory.Exists(Path.Combine(currentPath, "Update")) == false)
             {
-                Directory.CreateDirectory(currentPath + "\\update");
+                Directory.CreateDirectory(Path.Combine(currentPath, "Update"));
             }
 
             //Check Appsetting Initial
-            if (File.Exists(currentPath + "\\" + Resource.InitAppSettingsFile))
+            if (File.Exists(Path.Combine(currentPath, Resource.InitAppSettingsFile)))
             {
                 // Runs only when the initial file exists; otherwise an existing production file is
                 // left unchanged and used as is.
-                var defaultConfigs = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(currentPath + "\\" + Resource.InitAppSettingsFile));
+                var defaultConfigs = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(currentPath, Resource.InitAppSettingsFile)));
                 // EncryptedParameters is read without a null check, so an initial file lacking it
                 // throws here.
                 var encryptParams = defaultConfigs["EncryptedParameters"].ToString().Split(',', StringSplitOptions.RemoveEmptyEntries);
@@ -114,7 +114,7 @@ namespace ValmeTra
                 }
                 // Overwrites the production file each start, so values are protected again from
                 // the initial plain text.
-                File.WriteAllText(currentPath + "\\" + Resource.ProdAppSettingsFile, defaultConfigs.ToString());
+                File.WriteAllText(Path.Combine(currentPath, Resource.ProdAppSettingsFile), defaultConfigs.ToString());
             }
         }
     }

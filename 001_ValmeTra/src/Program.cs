@@ -44,6 +44,11 @@ namespace ValmeTra
 
         public static IHostBuilder CreateHostBuilder(string[] args) =>
             Host.CreateDefaultBuilder(args)
+            .ConfigureWebHostDefaults(webBuilder => webBuilder.Configure(app =>
+            {
+                app.UseRouting();
+                app.UseEndpoints(endpoints => endpoints.MapControllers());
+            }))
             .ConfigureAppConfiguration((hostingContext, config) =>
             {
                 // Uses the same directory where the bootstrapper wrote the production file; that
@@ -65,6 +70,7 @@ namespace ValmeTra
                 .AddNewtonsoftJson(options => options.SerializerSettings.ReferenceLoopHandling = Newtonsoft.Json.ReferenceLoopHandling.Ignore);
 
                 services.AddHttpClient();
+                services.Configure<Microsoft.Extensions.Hosting.HostOptions>(options => options.ShutdownTimeout = new HostOptions().ShutdownTimeout);
 
 
             })
@@ -82,8 +88,7 @@ namespace ValmeTra
                 Console.WriteLine(title);
             }
 
-            // The inner-exception text, when present, appears twice in the logged message.
-            title = title + "Error: " + ex.Message + "." + title + ". StackTrace: " + ex.StackTrace + ". ";
+            title = title + "Error: " + ex.Message + ". StackTrace: " + ex.StackTrace + ". ";
 
 
             logger.Error(title);

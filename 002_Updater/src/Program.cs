@@ -73,6 +73,7 @@ namespace Updater
 
                 logger.Info($"Updater started at {process.StartTime}");
                 Console.WriteLine($"Updater started at {process.StartTime}");
+                process.WaitForExit();
             }
 
             if (File.Exists(exePath))
@@ -227,7 +228,7 @@ namespace Updater
         {
             bool ready = false;
 
-            if (File.Exists(path) == false) return ready;
+            if (File.Exists(path) == false) return true;
 
             int i = 0;
             while (!ready && i <= 30)

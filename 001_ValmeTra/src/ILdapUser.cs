@@ -1,0 +1,6 @@
+namespace ValmeTra
+{
+    public interface ILdapUser
+    {
+    }
+}
