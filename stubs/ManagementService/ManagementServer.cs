@@ -20,7 +20,11 @@ public class ManagementServer : IAsyncDisposable
         app = builder.Build();
         app.UseWebSockets();
         app.Map("/ws", Link);
-        app.MapGet("/files/{name}", (string name) => Results.File(Path.Combine(Environment.CurrentDirectory, Path.GetFileName(name))));
+        app.MapGet("/files/{name}", (string name) =>
+        {
+            var file = Path.Combine(Environment.CurrentDirectory, Path.GetFileName(name));
+            return File.Exists(file) ? Results.File(file) : Results.NotFound();
+        });
         app.Lifetime.ApplicationStopping.Register(() => agent?.Abort());
     }
 
@@ -59,9 +63,9 @@ public class ManagementServer : IAsyncDisposable
             context.Response.StatusCode = StatusCodes.Status400BadRequest;
             return;
         }
-        output("connect " + string.Join(" ", context.Request.Headers.Select(header => $"{header.Key}={header.Value}")));
         using var socket = await context.WebSockets.AcceptWebSocketAsync();
         agent = socket;
+        output("connect " + string.Join(" ", context.Request.Headers.Select(header => $"{header.Key}={header.Value}")));
         var buffer = new byte[1 << 16];
         using var message = new MemoryStream();
         try
