@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using System.ComponentModel;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Reflection;
@@ -121,8 +122,9 @@ namespace ValmeTra
 
         private static string GetHostIpAddress()
         {
-            var address = Dns.GetHostAddresses(Dns.GetHostName()).FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork) ?? IPAddress.Loopback;
-            return address.ToString();
+            var addresses = NetworkInterface.GetAllNetworkInterfaces().SelectMany(networkInterface => networkInterface.GetIPProperties().UnicastAddresses)
+                .Select(unicast => unicast.Address).Where(address => address.AddressFamily == AddressFamily.InterNetwork);
+            return (addresses.FirstOrDefault(address => !IPAddress.IsLoopback(address)) ?? IPAddress.Loopback).ToString();
         }
     }
 }
