@@ -18,13 +18,9 @@ namespace System.DirectoryServices.AccountManagement
     {
         public PrincipalContext(ContextType contextType, string? name, string? container, string? userName, string? password)
         {
-            ContextType = contextType;
-            Name = name;
             Container = container;
         }
 
-        public ContextType ContextType { get; }
-        public string? Name { get; }
         public string? Container { get; }
 
         public void Dispose()
