@@ -91,7 +91,7 @@ namespace ValmeTra
             ActionResultReceived?.Invoke(result, new PropertyChangedEventArgs(nameof(ActionResultReceived)));
         }
 
-        private static void Fail(ApiResult result, string errorCode, string message)
+        internal static void Fail(ApiResult result, string errorCode, string message)
         {
             result.Success = false;
             result.ErrorCode = errorCode;

@@ -91,9 +91,7 @@ namespace ValmeTra
             {
                 if (!Enum.TryParse(message.Command, true, out ClientAction action) || !Enum.IsDefined(action))
                 {
-                    result.Success = false;
-                    result.ErrorCode = "400";
-                    result.Message = Resource.InvalidOperation;
+                    LdapService.Fail(result, "400", Resource.InvalidOperation);
                     await webSocketClient.SendFileResult(result);
                     return;
                 }
@@ -158,9 +156,7 @@ namespace ValmeTra
             catch (Exception ex)
             {
                 Program.ReportException(ex, message.Command);
-                result.Success = false;
-                result.ErrorCode = "500";
-                result.Message = ex.Message;
+                LdapService.Fail(result, "500", ex.Message);
             }
             await webSocketClient.SendFileResult(result);
         }
