@@ -62,7 +62,7 @@ namespace Updater
             {
                 //Create ValmeTra Service
                 logger.Info("Starting ValmeTra Updater at: {time}", DateTimeOffset.Now);
-                var process = Process.Start(new ProcessStartInfo
+                using var process = Process.Start(new ProcessStartInfo
                 {
                     FileName = "sc.exe",
                     Arguments = $"create ValmeTra start= auto binPath= \"{exePath}\" obj= \".\\LocalSystem\" password= \"\" ",
@@ -164,7 +164,7 @@ namespace Updater
                     logger.Info("TRYING TO STOP THE SERVICE.");
                     service.Stop();
 
-                    service.WaitForStatus(ServiceControllerStatus.Stopped);
+                    service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(20));
                     logger.Info(string.Format("STOPPED?. {0}", service.Status));
                     int i = 0;
                     while (service.Status != ServiceControllerStatus.Stopped)
@@ -188,6 +188,10 @@ namespace Updater
             catch (Exception ex)
             {
                 logger.Error("Error: " + ex.Message + " StackTrace: " + ex.StackTrace);
+            }
+            finally
+            {
+                service.Dispose();
             }
         }
 

@@ -46,8 +46,18 @@ namespace System.ServiceProcess
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus)
         {
+            WaitForStatus(desiredStatus, Timeout.InfiniteTimeSpan);
+        }
+
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            var deadline = timeout == Timeout.InfiniteTimeSpan ? DateTime.MaxValue : DateTime.UtcNow + timeout;
             while (Status != desiredStatus)
             {
+                if (DateTime.UtcNow > deadline)
+                {
+                    throw new TimeoutException("Time out has expired and the operation has not been completed.");
+                }
                 Thread.Sleep(250);
             }
         }

@@ -45,6 +45,7 @@ namespace ValmeTra.Tests
         public void Restart_StopsAndStartsTheServiceWithNothingToUpdate()
         {
             RunUpdater();
+            Assert.Equal("ValmeTra Running", ServiceState);
 
             var output = RunUpdater("restart");
 
