@@ -112,15 +112,14 @@ namespace Updater
                     logger.Info("Start copying files...");
 
                     string destFile = string.Empty;
-                    foreach (string file in Directory.GetFiles(updateDirectory ?? ""))
+                    foreach (string file in Directory.GetFiles(updateDirectory))
                     {
                         destFile = Path.Combine(directory, Path.GetFileName(file));
                         Console.WriteLine("Copying " + file + " to " + destFile);
                         logger.Info("Copying " + file + " to " + destFile);
                         try
                         {
-                            bool isReAdy = GetIdleFile(destFile);
-                            if (isReAdy)
+                            if (WaitForIdleFile(destFile))
                             {
                                 File.Move(file, destFile, true);
                             }
@@ -228,7 +227,7 @@ namespace Updater
 
         }
 
-        private static bool GetIdleFile(string path)
+        private static bool WaitForIdleFile(string path)
         {
             bool ready = false;
 
