@@ -78,9 +78,9 @@ namespace ValmeTra
                     string? valueText;
                     // Colons express nesting, e.g. "Ldap:Password" becomes two segments and the
                     // child value under Ldap is protected.
-                    var x = param.Split(':', StringSplitOptions.RemoveEmptyEntries);
+                    var segments = param.Split(':', StringSplitOptions.RemoveEmptyEntries);
 
-                    switch (x.Length)
+                    switch (segments.Length)
                     {
                         // Zero segments arise only from an all-colon entry; that whole entry is
                         // then looked up as a top-level key.
@@ -93,19 +93,19 @@ namespace ValmeTra
                         case 2://Node (child -> parent) 
                             // A missing parent segment throws on the next index, since only the
                             // last level is null-checked.
-                            valueText = defaultConfigs[x[0]][x[1]]?.ToObject<string>();
+                            valueText = defaultConfigs[segments[0]][segments[1]]?.ToObject<string>();
                             if (valueText != null)
-                                defaultConfigs[x[0]][x[1]] = EncryptionHelper.Protector.Protect(valueText);
+                                defaultConfigs[segments[0]][segments[1]] = EncryptionHelper.Protector.Protect(valueText);
                             break;
                         case 3://Node grandchild
-                            valueText = defaultConfigs[x[0]][x[1]][x[2]]?.ToObject<string>();
+                            valueText = defaultConfigs[segments[0]][segments[1]][segments[2]]?.ToObject<string>();
                             if (valueText != null)
-                                defaultConfigs[x[0]][x[1]][x[2]] = EncryptionHelper.Protector.Protect(valueText);
+                                defaultConfigs[segments[0]][segments[1]][segments[2]] = EncryptionHelper.Protector.Protect(valueText);
                             break;
                         case 4://Node greatgrandchild...
-                            valueText = defaultConfigs[x[0]][x[1]][x[2]][x[3]]?.ToObject<string>();
+                            valueText = defaultConfigs[segments[0]][segments[1]][segments[2]][segments[3]]?.ToObject<string>();
                             if (valueText != null)
-                                defaultConfigs[x[0]][x[1]][x[2]][x[3]] = EncryptionHelper.Protector.Protect(valueText);
+                                defaultConfigs[segments[0]][segments[1]][segments[2]][segments[3]] = EncryptionHelper.Protector.Protect(valueText);
                             break;
                         default:
                             // Paths deeper than four segments are skipped and left in plain text.
