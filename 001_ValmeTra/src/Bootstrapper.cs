@@ -68,7 +68,7 @@ namespace ValmeTra
             {
                 // Runs only when the initial file exists; otherwise an existing production file is
                 // left unchanged and used as is.
-                var defaultConfigs = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(currentPath, Resource.InitAppSettingsFile)));
+                var defaultConfigs = JObject.Parse(File.ReadAllText(Path.Combine(currentPath, Resource.InitAppSettingsFile)));
                 // EncryptedParameters is read without a null check, so an initial file lacking it
                 // throws here.
                 var encryptParams = defaultConfigs["EncryptedParameters"].ToString().Split(',', StringSplitOptions.RemoveEmptyEntries);

@@ -8,16 +8,16 @@ namespace ValmeTra
     /// </summary>
     public class LdapUser : ILdapUser
     {
-        [JsonPropertyAttribute("UID", Order = 1)]
+        [JsonProperty("UID", Order = 1)]
         public string Uid { get; set; }
 
-        [JsonPropertyAttribute("CN", Order = 2)]
+        [JsonProperty("CN", Order = 2)]
         public string Cn { get; set; }
 
-        [JsonPropertyAttribute("SN", Order = 3)]
+        [JsonProperty("SN", Order = 3)]
         public string Sn { get; set; }
 
-        [JsonPropertyAttribute("PrimaryEmail", Order = 4)]
+        [JsonProperty("PrimaryEmail", Order = 4)]
         public string PrimaryEmail { get; set; }
 
         [JsonIgnore]
@@ -31,7 +31,7 @@ namespace ValmeTra
         /// <summary>
         /// Attributes are optional attribute of a user/resource
         /// </summary>
-        [JsonPropertyAttribute("Attributes", DefaultValueHandling = Newtonsoft.Json.DefaultValueHandling.Ignore, Order = 99)]
+        [JsonProperty("Attributes", DefaultValueHandling = DefaultValueHandling.Ignore, Order = 99)]
         public Dictionary<string, List<string>>? OtherAttributes { get; set; } = new Dictionary<string, List<string>>(StringComparer.InvariantCultureIgnoreCase);
 
 

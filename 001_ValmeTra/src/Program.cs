@@ -67,7 +67,7 @@ namespace ValmeTra
                 services.AddSingleton<IClientLdapService, ClientLdapService>();
 
                 services.AddControllers()
-                .AddNewtonsoftJson(options => options.SerializerSettings.ReferenceLoopHandling = Newtonsoft.Json.ReferenceLoopHandling.Ignore);
+                .AddNewtonsoftJson(options => options.SerializerSettings.ReferenceLoopHandling = ReferenceLoopHandling.Ignore);
 
                 services.AddHttpClient();
                 services.Configure<Microsoft.Extensions.Hosting.HostOptions>(options => options.ShutdownTimeout = new HostOptions().ShutdownTimeout);
