@@ -50,7 +50,7 @@ namespace ValmeTra.Tests
         {
             var folder = Directory.CreateTempSubdirectory("security-published-").FullName;
             AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(folder, true);
-            foreach (var project in new[] { "001_ValmeTra", "002_Updater" })
+            foreach (var project in new[] { "ValmeTra", "Updater" })
             {
                 using var dotnet = Process.Start(new ProcessStartInfo("dotnet", $"publish \"{Path.Combine(Repository, project)}\" -o \"{folder}\"") { RedirectStandardOutput = true })!;
                 var output = dotnet.StandardOutput.ReadToEnd();
